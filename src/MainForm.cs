@@ -255,8 +255,8 @@ namespace PdfMnS
                 AutoSize = true,
                 Margin = new Padding(0, 0, 0, 8)
             };
-            // Column 4 takes the spare width and pushes the right-click buttons in columns 5–7 to
-            // the right edge.
+            // Column 4 takes the spare width and pushes the right-click buttons in column 5 to the
+            // right edge.
             for (int i = 0; i < 8; i++)
                 fileRow.ColumnStyles.Add(i == 4
                     ? new ColumnStyle(SizeType.Percent, 100)
@@ -290,7 +290,6 @@ namespace PdfMnS
             btnRcSplitUn.Margin = new Padding(0);
             FlowLayoutPanel rcRow = RightRow(menuLabel, btnRcMerge, btnRcMergeUn, btnRcSplit, btnRcSplitUn);
             fileRow.Controls.Add(rcRow, 5, 0);
-            fileRow.SetColumnSpan(rcRow, 3);
 
             menuState = new Label { AutoSize = true, Margin = new Padding(3, 12, 6, 3), ForeColor = AppInfo.Dim, Visible = false };
             Label startLabel = new Label { Text = "시작 메뉴", AutoSize = true, Margin = new Padding(0, 12, 8, 0) };
@@ -359,7 +358,7 @@ namespace PdfMnS
             };
             TableLayoutPanel modeRow = new TableLayoutPanel
             {
-                Dock = DockStyle.Fill,
+                Dock = DockStyle.Top,
                 ColumnCount = 2,
                 AutoSize = true,
                 Height = 40
@@ -591,7 +590,7 @@ namespace PdfMnS
             };
             FlowLayoutPanel p = new FlowLayoutPanel
             {
-                Dock = DockStyle.Fill,
+                Dock = DockStyle.Top,
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 WrapContents = true

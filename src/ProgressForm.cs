@@ -62,7 +62,7 @@ namespace PdfMnS
                 AutoSize = true, ForeColor = AppInfo.Dim, Font = Ui.Small,
                 Margin = new Padding(0, 0, 0, 10), UseMnemonic = false,
                 Text = (mode == WorkMode.Merge ? "파일 이름 순서로 합침 · " : "한 쪽씩 나눔 · ")
-                       + (save == SaveMode.Sub ? "원본과 같은 위치" : "첫 파일 이름 폴더"),
+                       + (save == SaveMode.SubFolder ? "첫 파일 이름 폴더" : "원본과 같은 위치"),
             };
             fileLabel = new Label { AutoSize = true, Margin = new Padding(0, 0, 0, 4), UseMnemonic = false };
             fileBar = new ProgressBar { Dock = DockStyle.Fill, Height = 14, Margin = new Padding(0, 0, 0, 8) };
@@ -250,10 +250,10 @@ namespace PdfMnS
         private async Task RunSplit(Settings snap)
         {
             // Every file is always split into single pages, whatever the stored split mode is.
-            snap.How = SplitHow.Each;
+            snap.How = SplitHow.EveryPage;
             snap.SplitSave = save;
-            // 원본과 같은 위치: 다 모인 뒤 첫 파일 기준의 한 폴더로 나눈다
-            if (save == SaveMode.Sub)
+            // 하위 폴더: 다 모인 뒤 첫 파일 기준의 한 폴더로 나눈다
+            if (save == SaveMode.SubFolder)
             {
                 while (!cts.IsCancellationRequested && (DateTime.Now - lastArrival).TotalMilliseconds <= 1200)
                     await Task.Delay(150);
@@ -264,7 +264,7 @@ namespace PdfMnS
                 // With nothing collected there are no failures, so Finish just closes the form.
                 if (now.Count == 0) return;
                 snap.SplitSave = SaveMode.Fixed;
-                snap.SplitDir = PdfOps.OutputDir(now[0], SaveMode.Sub, null);
+                snap.SplitDir = PdfOps.OutputDir(now[0], SaveMode.SubFolder, null);
                 foreach (var x in now) queue.Enqueue(x);    // 아래 루프가 같은 방식으로 나눈다
             }
             while (!cts.IsCancellationRequested)
@@ -299,8 +299,8 @@ namespace PdfMnS
         private async void Finish()
         {
             bool canceled = cts.IsCancellationRequested;
-            // In Sub mode the output sits next to the originals, so no folder is opened.
-            if (settings.OpenFolder && save != SaveMode.Sub && outDirs.Count > 0) Ui.OpenFolders(outDirs);
+            // In SameFolder mode the output sits next to the originals, so no folder is opened.
+            if (settings.OpenFolder && save != SaveMode.SameFolder && outDirs.Count > 0) Ui.OpenFolders(outDirs);
 
             string newer = null;
             if (upd != null && !canceled)

@@ -1,0 +1,8 @@
+namespace PdfMnS
+{
+    internal class OpProgress
+    {
+        public string File;
+        public int Done, Total;
+    }
+}
