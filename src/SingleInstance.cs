@@ -27,7 +27,7 @@ namespace PdfMnS
         {
             try
             {
-                listener = new TcpListener(IPAddress.Loopback, port) { ExclusiveAddressUse = true };
+                listener = new TcpListener(IPAddress.Loopback, port);
                 listener.Start();
                 return true;
             }
@@ -52,6 +52,9 @@ namespace PdfMnS
                             string path = r.ReadLine();
                             if (path != null) ui.Post(_ => action(path), null);
                             c.GetStream().WriteByte(1);
+                            // 보낸 쪽이 먼저 끊게 기다린다: 먼저 끊은 쪽에 TIME_WAIT가 남아 이 포트를 다시 못 잡는다.
+                            c.ReceiveTimeout = 5000;
+                            c.GetStream().ReadByte();
                         }
                     }
                     catch (SocketException) { return; }

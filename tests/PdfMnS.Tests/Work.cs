@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -17,11 +19,23 @@ namespace PdfMnS.Tests
     {
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "pdfmns-" + Guid.NewGuid().ToString("N"));
-        public string Site = "http://127.0.0.1:9";
+        public const string Nowhere = "http://127.0.0.1:9";
+        public string Site = Nowhere;
+        private Process site;
+
+        static Work()
+        {
+            // No test reaches the maker's site: in this process, as in the programs it starts, the
+            // site setting points at this machine.
+            Environment.SetEnvironmentVariable("PDFMNS_SITE", Nowhere);
+        }
 
         public Work()
         {
-            Directory.CreateDirectory(Dir);
+            // The explorer.exe stand-in goes on PATH as the README puts it there.
+            Directory.CreateDirectory(P("path"));
+            File.WriteAllText(P("path/explorer.exe"), "#!/bin/sh\nexec mono \"" + Path.Combine(Bin, "explorer.exe") + "\" \"$@\"\n");
+            Process.Start("chmod", "+x \"" + P("path/explorer.exe") + "\"").WaitForExit();
         }
 
         public string P(string name) => Path.Combine(Dir, name);
@@ -68,7 +82,7 @@ namespace PdfMnS.Tests
             };
             psi.EnvironmentVariables["HOME"] = P("home");
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = P("home/.config");
-            psi.EnvironmentVariables["PATH"] = Bin + ":" + Environment.GetEnvironmentVariable("PATH");
+            psi.EnvironmentVariables["PATH"] = P("path") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["EXPLORER_LOG"] = P("explorer.log");
             psi.EnvironmentVariables["PDFMNS_SITE"] = Site;
             return Process.Start(psi);
@@ -81,14 +95,34 @@ namespace PdfMnS.Tests
         {
             using (Process p = Start(Path.Combine(Bin, "PdfMnS.exe"), args))
             {
-                p.StandardOutput.ReadToEnd();
                 if (!p.WaitForExit(60000)) throw new TimeoutException("the program did not end");
                 return p.ExitCode;
             }
         }
 
+        /// <summary>
+        /// Starts the site stand-in on a free loopback port and points Site at it.
+        /// </summary>
+        public void Serve(string version)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            site = Start(Path.Combine(Bin, "site.exe"), port.ToString(), version, P("reports"));
+            site.StandardOutput.ReadLine();
+            Site = "http://127.0.0.1:" + port;
+        }
+
+        public void StopServing()
+        {
+            site.Kill();
+            site.WaitForExit();
+        }
+
         public void Dispose()
         {
+            if (site != null && !site.HasExited) StopServing();
             try { Directory.Delete(Dir, true); } catch { }
         }
     }
