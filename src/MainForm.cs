@@ -715,10 +715,10 @@ namespace PdfMnS
             bool pick = how != SplitHow.EveryPage;
             outLabel.Enabled = pick;
             foreach (RadioButton r in rbOut) r.Enabled = pick;
-            // "Save per range" makes sense only with ranges. If it is disabled while checked, the
-            // first output choice is selected instead.
+            // "Save per range" makes sense only with ranges. If another way is chosen while it is
+            // checked, the first output choice is selected instead.
             rbOut[1].Enabled = how == SplitHow.Range;
-            if (!rbOut[1].Enabled && rbOut[1].Checked) rbOut[0].Checked = true;
+            if (how != SplitHow.Range && rbOut[1].Checked) rbOut[0].Checked = true;
         }
 
         private void UpdateExample()

@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace PdfMnS.Tests
@@ -9,15 +11,6 @@ namespace PdfMnS.Tests
     /// </summary>
     public class MenuTests
     {
-        static int Pkill()
-        {
-            using (Process p = Process.Start("pkill", "-f \"explorer\\.exe$\""))
-            {
-                p.WaitForExit();
-                return p.ExitCode;
-            }
-        }
-
         [Fact]
         public void MenuRegistersTurnsOffFollowsAMoveAndGoes()
         {
@@ -51,8 +44,16 @@ namespace PdfMnS.Tests
                 w.Run("--test", "storemenu=merge-off", "explorer=restart", "log=L");
                 Assert.Contains("merge=False split=True", w.Log);
                 Assert.Contains("restart=True reopen=0/0\nexplorer=", w.Log);
-                // The restart started a shell, which runs until it is ended.
-                Assert.Equal(0, Pkill());
+                // The restart started a shell, which runs until it is ended: by the id it logged.
+                string shell = null;
+                for (int i = 0; i < 50 && shell == null; i++)
+                {
+                    Thread.Sleep(100);
+                    if (File.Exists(w.P("explorer.log")))
+                        shell = File.ReadAllLines(w.P("explorer.log")).FirstOrDefault(l => l.StartsWith("shell "));
+                }
+                Assert.NotNull(shell);
+                using (Process p = Process.GetProcessById(int.Parse(shell.Substring(6)))) p.Kill();
                 w.Run("--test", "storemenu=merge-on", "log=L");
                 Assert.Contains("merge=True split=True", w.Log);
             }

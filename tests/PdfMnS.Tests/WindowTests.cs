@@ -109,6 +109,19 @@ namespace PdfMnS.Tests
         }
 
         [Fact]
+        public void MergeModeWindowKeepsTheSplitOutputPerRange()
+        {
+            using (var w = new Work())
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", w.P("config"));
+                var s = new Settings { How = SplitHow.Range, Range = "1, 2-5", Out = SplitOut.Range };
+                Show(() => new MainForm(s, new string[0]).ShowDialog(), forms => forms.OfType<MainForm>().Single().Close());
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+                Assert.Contains("Out=Range", File.ReadAllText(w.P("config/PdfMnS/settings.txt")));
+            }
+        }
+
+        [Fact]
         public void NewVersionDialogOpensTheDownloadPage()
         {
             using (var w = new Work())
