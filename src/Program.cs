@@ -109,7 +109,7 @@ namespace PdfMnS
                 {
                     case "log": log = v0; break;
                     case "op": op = v0; break;
-                    // Any value other than "name" means Selected order.
+                    // Any value other than "name" means Added order.
                     case "order": s.Order = v0 == "name" ? MergeOrder.Name : MergeOrder.Added; break;
                     case "how":
                         if (v0.StartsWith("range:"))

@@ -51,7 +51,8 @@ namespace Windows.Data.Pdf
             double w = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
             double h = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
             // A page turned a quarter is shown with its sides swapped.
-            bool turned = Regex.Match(info, @"rot:\s+(\d+)").Groups[1].Value is string rot && (rot == "90" || rot == "270");
+            string rot = Regex.Match(info, @"rot:\s+(\d+)").Groups[1].Value;
+            bool turned = rot == "90" || rot == "270";
             return new PdfPage(path, n, turned ? new Foundation.Size { Width = h, Height = w } : new Foundation.Size { Width = w, Height = h });
         }
     }
