@@ -1110,7 +1110,8 @@ namespace PdfMnS
                     // The job may have been removed while rendering. Its bitmap is then disposed
                     // instead of cached on a job nothing refers to.
                     if (!jobs.Contains(job)) { bmp.Dispose(); return; }
-                    job.Thumb = bmp;
+                    // Another render of the same job may have finished first. Its image is kept.
+                    if (job.Thumb == null) job.Thumb = bmp; else bmp.Dispose();
                 }
                 catch
                 {

@@ -99,9 +99,9 @@ namespace PdfMnS
             var sb = new StringBuilder();
             foreach (var a in args)
             {
-                // Without '=' (or with it first), the whole argument is the key, so plain paths
-                // fall through to default with their original case. Keys are case-insensitive and
-                // values are not.
+                // Without '=' (or with it first), the whole argument is the key. Anything that is
+                // not a key, such as a path holding '=', falls through to default whole, with its
+                // original case. Keys are case-insensitive and values are not.
                 int eq = a.IndexOf('=');
                 string k0 = eq > 0 ? a.Substring(0, eq).ToLowerInvariant() : a.ToLowerInvariant();
                 string v0 = eq > 0 ? a.Substring(eq + 1) : a;
@@ -166,7 +166,7 @@ namespace PdfMnS
                     case "body": reportBody = v0; break;
                     case "mail": reportMail = v0; break;
                     case "attach": attach.Add(v0); break;
-                    default: files.Add(v0); break;
+                    default: files.Add(a); break;
                 }
             }
             // Inserted at the front after parsing, so the header shows the final settings.
@@ -187,7 +187,7 @@ namespace PdfMnS
                         int n = Task.Run(() => Preview.CountPagesAsync(f)).GetAwaiter().GetResult();
                         sb.AppendLine($"COUNT\t{f}\t{n}");
                     }
-                    catch (Exception ex) { sb.AppendLine($"COUNT\t{f}\t-1\terr={Preview.ErrorText(ex)}"); }
+                    catch (Exception ex) { sb.AppendLine($"COUNT\t{f}\t-1\terr={Preview.ErrorText(ex)}"); fail++; }
                 }
             }
             else if (preview != null)

@@ -307,10 +307,12 @@ namespace PdfMnS
             {
                 var done = await Task.WhenAny(upd, Task.Delay(2000));   // 업데이트 확인은 2초까지만 기다림
                 if (done == upd) newer = upd.Result;
-                // The form may have been closed during the wait. Stop before touching any
-                // controls.
-                if (IsDisposed) return;
             }
+            // The form may have been closed during the run or the wait. Stop before touching any
+            // controls.
+            if (IsDisposed) return;
+            // Files that came in after the work took its list were never merged or split.
+            if (!canceled) while (queue.TryDequeue(out var late)) failures.Add(System.IO.Path.GetFileName(late) + ": 작업이 시작된 뒤에 들어와 처리하지 못했습니다.");
             if (newer != null)
             {
                 updLabel.Text = "새 버전(V" + newer + ")이 있습니다";

@@ -71,7 +71,7 @@ namespace PdfMnS.Tests
                 w.Pdf("b.pdf", 100, 100, 100, 100, 100);
                 w.Locked("locked.pdf");
                 File.WriteAllText(w.P("broken.pdf"), "%PDF-1.4 not really");
-                Assert.Equal(0, w.Run("--test", "count", "log=L", "a.pdf", "b.pdf", "locked.pdf", "missing.pdf", "broken.pdf"));
+                Assert.Equal(3, w.Run("--test", "count", "log=L", "a.pdf", "b.pdf", "locked.pdf", "missing.pdf", "broken.pdf"));
                 Assert.Contains("COUNT\ta.pdf\t3\n", w.Log);
                 Assert.Contains("COUNT\tb.pdf\t5\n", w.Log);
                 Assert.Contains("COUNT\tlocked.pdf\t-1\terr=암호 PDF", w.Log);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -38,13 +39,13 @@ namespace PdfMnS.Tests
         /// <summary>
         /// Shows a window on the UI thread until it closes; each tick sees the windows that are open.
         /// </summary>
-        static void Show(Action show, Action<Form[]> tick)
+        static void Show(Action show, Action<Form[]> tick, int every = 300)
         {
             Exception failed = null;
             var done = new ManualResetEventSlim();
             Host.BeginInvoke((Action)(() =>
             {
-                var t = new System.Windows.Forms.Timer { Interval = 300 };
+                var t = new System.Windows.Forms.Timer { Interval = every };
                 t.Tick += delegate
                 {
                     try { tick(Application.OpenForms.Cast<Form>().Where(f => f != Host).ToArray()); }
@@ -118,6 +119,40 @@ namespace PdfMnS.Tests
                 Show(() => new MainForm(s, new string[0]).ShowDialog(), forms => forms.OfType<MainForm>().Single().Close());
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
                 Assert.Contains("Out=Range", File.ReadAllText(w.P("config/PdfMnS/settings.txt")));
+            }
+        }
+
+        [Fact]
+        public void ProgressWindowNamesAFileThatCameDuringTheMerge()
+        {
+            using (var w = new Work())
+            {
+                w.Pdf("a.pdf", 100);
+                w.Pdf("big.pdf", Enumerable.Repeat(200.0, 1000).ToArray());
+                w.Pdf("c.pdf", 300);
+                ProgressForm form = null;
+                string failed = null;
+                Show(() =>
+                {
+                    form = new ProgressForm(new Settings { OpenFolder = false }, WorkMode.Merge, SaveMode.SameFolder, w.P("a.pdf"));
+                    form.Add(w.P("big.pdf"));
+                    form.ShowDialog();
+                }, forms =>
+                {
+                    // The merge runs: its two files have left the queue and none is finished yet.
+                    if (failed == null && Field<ConcurrentQueue<string>>(form, "queue").IsEmpty && Field<int>(form, "finished") == 0)
+                    {
+                        failed = "";
+                        form.Add(w.P("c.pdf"));
+                    }
+                    else if (Field<Button>(form, "btn").Text == "닫기")
+                    {
+                        failed = Field<TextBox>(form, "failBox").Text;
+                        form.Close();
+                    }
+                }, 10);
+                Assert.StartsWith("c.pdf: ", failed);
+                Assert.Equal(1001, Work.Widths(w.P("a_합침.pdf")).Length);
             }
         }
 
