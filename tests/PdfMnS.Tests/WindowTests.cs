@@ -132,6 +132,7 @@ namespace PdfMnS.Tests
                 w.Pdf("c.pdf", 300);
                 ProgressForm form = null;
                 string failed = null;
+                bool added = false;
                 Show(() =>
                 {
                     form = new ProgressForm(new Settings { OpenFolder = false }, WorkMode.Merge, SaveMode.SameFolder, w.P("a.pdf"));
@@ -140,9 +141,9 @@ namespace PdfMnS.Tests
                 }, forms =>
                 {
                     // The merge runs: its two files have left the queue and none is finished yet.
-                    if (failed == null && Field<ConcurrentQueue<string>>(form, "queue").IsEmpty && Field<int>(form, "finished") == 0)
+                    if (!added && Field<ConcurrentQueue<string>>(form, "queue").IsEmpty && Field<int>(form, "finished") == 0)
                     {
-                        failed = "";
+                        added = true;
                         form.Add(w.P("c.pdf"));
                     }
                     else if (Field<Button>(form, "btn").Text == "닫기")
@@ -151,6 +152,7 @@ namespace PdfMnS.Tests
                         form.Close();
                     }
                 }, 10);
+                Assert.True(added);
                 Assert.StartsWith("c.pdf: ", failed);
                 Assert.Equal(1001, Work.Widths(w.P("a_합침.pdf")).Length);
             }
