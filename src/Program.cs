@@ -103,69 +103,69 @@ namespace PdfMnS
                 // not a key, such as a path holding '=', falls through to default whole, with its
                 // original case. Keys are case-insensitive and values are not.
                 int eq = a.IndexOf('=');
-                string k0 = eq > 0 ? a.Substring(0, eq).ToLowerInvariant() : a.ToLowerInvariant();
-                string v0 = eq > 0 ? a.Substring(eq + 1) : a;
-                switch (k0)
+                string key = eq > 0 ? a.Substring(0, eq).ToLowerInvariant() : a.ToLowerInvariant();
+                string value = eq > 0 ? a.Substring(eq + 1) : a;
+                switch (key)
                 {
-                    case "log": log = v0; break;
-                    case "op": op = v0; break;
+                    case "log": log = value; break;
+                    case "op": op = value; break;
                     // Any value other than "name" means Added order.
-                    case "order": s.Order = v0 == "name" ? MergeOrder.Name : MergeOrder.Added; break;
+                    case "order": s.Order = value == "name" ? MergeOrder.Name : MergeOrder.Added; break;
                     case "how":
-                        if (v0.StartsWith("range:"))
+                        if (value.StartsWith("range:"))
                         {
                             s.How = SplitHow.Range;
-                            s.Range = v0.Substring(6);
+                            s.Range = value.Substring(6);
                         }
-                        else s.How = (SplitHow)Enum.Parse(typeof(SplitHow), v0, true);
+                        else s.How = (SplitHow)Enum.Parse(typeof(SplitHow), value, true);
                         break;
                     // Any value other than "range" or "page" means Each.
-                    case "out": s.Out = v0 == "range" ? SplitOut.Range : v0 == "page" ? SplitOut.Page : SplitOut.Each; break;
+                    case "out": s.Out = value == "range" ? SplitOut.Range : value == "page" ? SplitOut.Page : SplitOut.Each; break;
                     case "save":
                     {
                         SaveMode m; string d = "";
-                        if (v0.StartsWith("fixed:")) { m = SaveMode.Fixed; d = v0.Substring(6); }
-                        else m = (SaveMode)Enum.Parse(typeof(SaveMode), v0, true);
+                        if (value.StartsWith("fixed:")) { m = SaveMode.Fixed; d = value.Substring(6); }
+                        else m = (SaveMode)Enum.Parse(typeof(SaveMode), value, true);
                         // One save setting is applied to both merge and split.
                         s.SetSave(WorkMode.Merge, m, d);
                         s.SetSave(WorkMode.Split, m, d);
                         break;
                     }
                     case "count": count = true; break;
-                    case "preview": preview = v0; break;
+                    case "preview": preview = value; break;
                     // Menu, storemenu, explorer and start act as soon as they are parsed, in
                     // argument order, and log the resulting state.
                     case "menu":
-                        if (v0 == "register" || v0 == "unregister")
+                        if (value == "register" || value == "unregister")
                         {
-                            ShellMenu.Set(WorkMode.Merge, v0 == "register");
-                            ShellMenu.Set(WorkMode.Split, v0 == "register");
+                            ShellMenu.Set(WorkMode.Merge, value == "register");
+                            ShellMenu.Set(WorkMode.Split, value == "register");
                         }
-                        else if (v0 == "fix") ShellMenu.FixIfMoved();
-                        else ShellMenu.Set(v0.StartsWith("merge") ? WorkMode.Merge : WorkMode.Split, v0.EndsWith("-on"));
+                        else if (value == "fix") ShellMenu.FixIfMoved();
+                        else ShellMenu.Set(value.StartsWith("merge") ? WorkMode.Merge : WorkMode.Split, value.EndsWith("-on"));
                         sb.AppendLine("menu merge=" + (ShellMenu.RegisteredExe(WorkMode.Merge) ?? "(none)")
                             + " split=" + (ShellMenu.RegisteredExe(WorkMode.Split) ?? "(none)"));
                         break;
                     case "storemenu":
-                        StoreMenu.Set(v0.StartsWith("merge") ? WorkMode.Merge : WorkMode.Split, v0.EndsWith("-on"));
+                        StoreMenu.Set(value.StartsWith("merge") ? WorkMode.Merge : WorkMode.Split, value.EndsWith("-on"));
                         sb.AppendLine(string.Format("storemenu dir={0} merge={1} split={2}",
                             StoreMenu.Dir, StoreMenu.IsOn(WorkMode.Merge), StoreMenu.IsOn(WorkMode.Split)));
                         break;
                     case "explorer":
-                        if (v0 == "restart") sb.AppendLine(string.Format("restart={0} reopen={1}",
+                        if (value == "restart") sb.AppendLine(string.Format("restart={0} reopen={1}",
                             StoreMenu.RestartExplorer(), StoreMenu.LastReopen));
                         sb.AppendLine("explorer=" + Process.GetProcessesByName("explorer").Length);
                         break;
                     case "start":
-                        if (v0 == "register") StartMenu.Register();
-                        else if (v0 == "unregister") StartMenu.Unregister();
-                        else if (v0 == "fix") StartMenu.FixIfMoved();
+                        if (value == "register") StartMenu.Register();
+                        else if (value == "unregister") StartMenu.Unregister();
+                        else if (value == "fix") StartMenu.FixIfMoved();
                         sb.AppendLine("start=" + (StartMenu.RegisteredExe() ?? "(none)") + "\tlink=" + StartMenu.LinkPath);
                         break;
-                    case "report": reportUrl = v0; break;
-                    case "body": reportBody = v0; break;
-                    case "mail": reportMail = v0; break;
-                    case "attach": attach.Add(v0); break;
+                    case "report": reportUrl = value; break;
+                    case "body": reportBody = value; break;
+                    case "mail": reportMail = value; break;
+                    case "attach": attach.Add(value); break;
                     default: files.Add(a); break;
                 }
             }
@@ -209,9 +209,9 @@ namespace PdfMnS
                 var ordered = files.ToList();
                 // Name order compares file names only, not folders.
                 if (s.Order == MergeOrder.Name) ordered.Sort((x, y) => PageSelector.CompareNames(Path.GetFileName(x), Path.GetFileName(y)));
-                var sw = DateTime.Now;
+                var start = DateTime.Now;
                 var r = PdfOps.Merge(ordered, s.MergeSave, s.MergeDir, null, CancellationToken.None);
-                sb.AppendLine($"{(r.Ok ? "OK" : "FAIL")}\tmerge\tpages={r.Pages}\tsec={(DateTime.Now - sw).TotalSeconds:0.0}\tout={string.Join("|", r.Outputs)}\terr={r.Error}\tbad={r.BadFile}" + (r.Detail != null ? "\tdetail=" + r.Detail : ""));
+                sb.AppendLine($"{(r.Ok ? "OK" : "FAIL")}\tmerge\tpages={r.Pages}\tsec={(DateTime.Now - start).TotalSeconds:0.0}\tout={string.Join("|", r.Outputs)}\terr={r.Error}\tbad={r.BadFile}" + (r.Detail != null ? "\tdetail=" + r.Detail : ""));
                 if (!r.Ok) { fail++; reportErrors.Add(r.Error); }
             }
             else if (files.Count > 0)
@@ -226,9 +226,9 @@ namespace PdfMnS
                 else
                 foreach (var f in files)
                 {
-                    var sw = DateTime.Now;
+                    var start = DateTime.Now;
                     var r = PdfOps.Split(f, s, null, CancellationToken.None);
-                    sb.AppendLine($"{(r.Ok ? "OK" : "FAIL")}\t{f}\tpages={r.Pages}\tsec={(DateTime.Now - sw).TotalSeconds:0.0}\tout={string.Join("|", r.Outputs)}\terr={r.Error}" + (r.Detail != null ? "\tdetail=" + r.Detail : ""));
+                    sb.AppendLine($"{(r.Ok ? "OK" : "FAIL")}\t{f}\tpages={r.Pages}\tsec={(DateTime.Now - start).TotalSeconds:0.0}\tout={string.Join("|", r.Outputs)}\terr={r.Error}" + (r.Detail != null ? "\tdetail=" + r.Detail : ""));
                     if (!r.Ok) { fail++; reportErrors.Add(Path.GetFileName(f) + ": " + r.Error); }
                 }
             }
