@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -159,7 +160,7 @@ namespace PdfMnS
             var olds = Process.GetProcessesByName("explorer");
             // The old IDs are kept so that a respawned shell can be told apart by an ID not in
             // this set.
-            int[] oldIds = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(olds, p => p.Id));
+            int[] oldIds = olds.Select(p => p.Id).ToArray();
             foreach (var p in olds)
             {
                 try { p.Kill(); p.WaitForExit(3000); } catch { }
@@ -170,8 +171,7 @@ namespace PdfMnS
             for (int i = 0; i < 30 && !ok; i++)
             {
                 Thread.Sleep(200);
-                ok = System.Linq.Enumerable.Any(Process.GetProcessesByName("explorer"),
-                    p => !System.Linq.Enumerable.Contains(oldIds, p.Id));
+                ok = Process.GetProcessesByName("explorer").Any(p => !oldIds.Contains(p.Id));
             }
             if (!ok)
             {
@@ -204,17 +204,17 @@ namespace PdfMnS
             // are skipped.
             if (full == null || !full.EndsWith("explorer.exe", StringComparison.OrdinalIgnoreCase)) return null;
             string loc = ((dynamic)w).LocationURL;
-            string lnk = null;
+            string path = null;
             if (!string.IsNullOrEmpty(loc) && loc.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
-                lnk = new Uri(loc).LocalPath;
+                path = new Uri(loc).LocalPath;
             else
             {
-                try { string p2 = ((dynamic)w).Document.Folder.Self.Path; if (p2 != null && p2.StartsWith("::")) lnk = p2; } catch { }
+                try { string shellPath = ((dynamic)w).Document.Folder.Self.Path; if (shellPath != null && shellPath.StartsWith("::")) path = shellPath; } catch { }
             }
             // Any path containing ".zip" anywhere is dropped, including ordinary folders whose
             // names merely contain it.
-            if (lnk == null || lnk.IndexOf(".zip", StringComparison.OrdinalIgnoreCase) >= 0) return null;
-            return lnk;
+            if (path == null || path.IndexOf(".zip", StringComparison.OrdinalIgnoreCase) >= 0) return null;
+            return path;
         }
 
         static List<FolderWin> OpenFolders()
@@ -274,7 +274,7 @@ namespace PdfMnS
                     for (int t = 0; t < 30; t++)
                     {
                         Thread.Sleep(200);
-                        long h = System.Linq.Enumerable.FirstOrDefault(Hwnds(), x => !before.Contains(x));
+                        long h = Hwnds().FirstOrDefault(x => !before.Contains(x));
                         if (h != 0)
                         {
                             if (fw.HasPlace)
@@ -295,7 +295,7 @@ namespace PdfMnS
 
         static bool StartOutsidePackage(string exe)
         {
-            IntPtr attrList = IntPtr.Zero, parent = IntPtr.Zero;
+            IntPtr attrList = IntPtr.Zero, policy = IntPtr.Zero;
             try
             {
                 IntPtr sz = IntPtr.Zero;
@@ -307,9 +307,9 @@ namespace PdfMnS
                 const uint PROC_THREAD_ATTRIBUTE_DESKTOP_APP_POLICY = 0x00020012;
                 const int PROCESS_CREATION_DESKTOP_APP_BREAKAWAY_OVERRIDE = 0x04;
                 // Holds the 4-byte policy value that UpdateProcThreadAttribute reads.
-                parent = Marshal.AllocHGlobal(4);
-                Marshal.WriteInt32(parent, PROCESS_CREATION_DESKTOP_APP_BREAKAWAY_OVERRIDE);
-                if (!UpdateProcThreadAttribute(attrList, 0, (IntPtr)PROC_THREAD_ATTRIBUTE_DESKTOP_APP_POLICY, parent,
+                policy = Marshal.AllocHGlobal(4);
+                Marshal.WriteInt32(policy, PROCESS_CREATION_DESKTOP_APP_BREAKAWAY_OVERRIDE);
+                if (!UpdateProcThreadAttribute(attrList, 0, (IntPtr)PROC_THREAD_ATTRIBUTE_DESKTOP_APP_POLICY, policy,
                     (IntPtr)4, IntPtr.Zero, IntPtr.Zero)) return false;
 
                 var si = new STARTUPINFOEX();
@@ -334,7 +334,7 @@ namespace PdfMnS
             {
                 // The list is deleted before its memory is freed.
                 if (attrList != IntPtr.Zero) { DeleteProcThreadAttributeList(attrList); Marshal.FreeHGlobal(attrList); }
-                if (parent != IntPtr.Zero) Marshal.FreeHGlobal(parent);
+                if (policy != IntPtr.Zero) Marshal.FreeHGlobal(policy);
             }
         }
     }
