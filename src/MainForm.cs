@@ -92,7 +92,7 @@ namespace PdfMnS
             }
             // Column widths are given in unscaled pixels and are multiplied by the form's scale
             // factor.
-            float k = Ui.K(this);
+            float k = Ui.DpiScale(this);
             if (k != 1f)
                 foreach (ColumnHeader c in list.Columns) c.Width = (int)(c.Width * k);
             if (!Shot.On) FitToScreen();
@@ -638,7 +638,7 @@ namespace PdfMnS
             int used = list.Columns[0].Width + list.Columns[2].Width + list.Columns[3].Width + list.Columns[4].Width;
             // The name column fills what the other columns leave, but never narrower than 140
             // scaled pixels.
-            list.Columns[1].Width = Math.Max((int)(140 * Ui.K(this)), list.ClientSize.Width - used - 2);
+            list.Columns[1].Width = Math.Max((int)(140 * Ui.DpiScale(this)), list.ClientSize.Width - used - 2);
         }
 
         private void LoadSettingsToUi()

@@ -28,7 +28,7 @@ namespace PdfMnS
         /// <summary>
         /// 96 dpi 대비 배율.
         /// </summary>
-        public static float K(Control c)
+        public static float DpiScale(Control c)
         {
             using (Graphics g = c.CreateGraphics()) return g.DpiX / 96f;
         }
